@@ -438,7 +438,7 @@ namespace AdminIN
             catch (Exception) { return false; }
         }
 
-        static void Say(bool headless, string text)
+        internal static void Say(bool headless, string text)
         {
             if (headless) { HeadlessView.Print("say " + Visit.Clean(text)); return; }
             // Without an interactive desktop a message box could block forever, so text goes to

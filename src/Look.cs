@@ -120,9 +120,14 @@ namespace AdminIN
         private static float Scale(Control c)
         {
             // Never below 1, so sizes never shrink under their 96-DPI values. 144 DPI gives 1.5.
-            try { return Math.Max(1f, c.DeviceDpi / 96f); }
+            // The read is a method of its own, never inlined: a framework without DeviceDpi fails
+            // when the method that reads it is compiled, which only a caller's catch sees.
+            try { return Math.Max(1f, Dpi(c) / 96f); }
             catch { return 1f; }
         }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int Dpi(Control c) { return c.DeviceDpi; }
 
         // What the corners read as against: the parent's background.
         private static Color Around(Control c)

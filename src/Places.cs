@@ -16,9 +16,23 @@ namespace AdminIN {
 
         // Test-only layout: when TestRoot is set every path below is rooted
         // there and every service identity gets a per-root suffix.
-        public static readonly string TestRoot = null;
-        public static readonly string TestLeaf = null;
-        public static readonly string Error = null;
+        // ADMININ_TEST_ROOT names the root, which stands for the machine's C:\.
+        public static readonly string TestRoot = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ADMININ_TEST_ROOT")) ? null : Environment.GetEnvironmentVariable("ADMININ_TEST_ROOT");
+        public static readonly string TestLeaf = TestRoot == null ? null : Leaf(TestRoot);
+        public static readonly string Error = TestRoot == null ? null : RootError(TestRoot);
+
+        // Eight hex digits of the root's SHA-256: short enough for pipe and key names.
+        static string Leaf(string root) {
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+                return WorkFolder.ToHex(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(root))).Substring(0, 8);
+        }
+        // Why a root that is set cannot be used; the paths stay under it all the same, so a bad
+        // root never reaches the real machine.
+        static string RootError(string root) {
+            if (!Path.IsPathRooted(root)) return "ADMININ_TEST_ROOT is not an absolute path: " + root;
+            if (!Directory.Exists(root)) return "ADMININ_TEST_ROOT names no folder: " + root;
+            return null;
+        }
 
         public static bool Test { get { return TestRoot != null; } }
         /// <summary>

@@ -113,6 +113,7 @@ namespace AdminIN
             {
                 string a = args[i];
                 if (a == "--no-admin") { o.NoAdmin = true; }
+                else if (a == "--headless") { o.Headless = true; }
                 else if (a == "--base")
                 {
                     if (i + 1 >= args.Length) return Texts.BadArgs("--base <url>");
