@@ -527,6 +527,14 @@ sealed class TrayCore
 
     void ScriptedAsk(string sid)
     {
+        // Only the test layout is scripted; a real ask waits for the person.
+        if (!Places.Test) return;
+        string said;
+        try { said = System.IO.File.ReadAllText(System.IO.Path.Combine(Places.TestRoot, "ask-answer")); }
+        catch (Exception) { return; }   // no answer left: the window waits for its buttons
+        string[] words = said.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+        // The first word answers as the button of that name would; any other word is no answer.
+        if (words.Length > 0 && (words[0] == "allow" || words[0] == "refuse")) AnswerAsk(sid, words[0] == "allow");
     }
 
     public void CancelRestart() { _view.RestartStep("cancelling"); Request(Op("cancel-restart")); }

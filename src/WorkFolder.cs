@@ -198,7 +198,7 @@ namespace AdminIN
             try
             {
                 string full = System.IO.Path.GetFullPath(path);
-                string prefix = System.IO.Path.GetFullPath(under).TrimEnd('\\') + "\\";
+                string prefix = System.IO.Path.GetFullPath(under).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
                 // A path that normalises outside `under` (for example through "..") is refused
                 // before anything is opened.
                 if (!full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) return null;
@@ -946,8 +946,8 @@ namespace AdminIN
                     // even if the handle was listed before; later calls continue from where the
                     // last one stopped.
                     if (!Native.GetFileInformationByHandleEx(dir,
-                            first ? 0xF /* FileIdBothDirectoryRestartInfo */
-                                  : 0xE /* FileIdBothDirectoryInfo */,
+                            first ? 0xF /* FileFullDirectoryRestartInfo */
+                                  : 0xE /* FileFullDirectoryInfo */,
                             buf, 64 * 1024))
                     {
                         int err = Marshal.GetLastWin32Error();
@@ -961,7 +961,7 @@ namespace AdminIN
                     while (true)
                     {
                         IntPtr p = buf + off;
-                        // Each FILE_ID_BOTH_DIR_INFO record starts with the offset to the next
+                        // Each FILE_FULL_DIR_INFO record starts with the offset to the next
                         // one; zero marks the last record in the buffer.
                         int next = Marshal.ReadInt32(p, 0);
                         // FileAttributes sits at 56, FileNameLength (in bytes) at 60 and FileName
