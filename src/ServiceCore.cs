@@ -593,10 +593,7 @@ sealed class ServiceCore
                 {
                     x.Ended += delegate (LaneEngine e, string why) { Do(delegate { SystemEnded(l, why); }); };
                     x.Plain += delegate (LaneEngine e, string line) { Log("system lane: " + line); };
-                    x.Message += delegate (LaneEngine e, string verb, string arg)
-                    {
-                        if (verb == "@@job" || verb == "@@bye") Log("system lane " + verb.Substring(2) + " " + arg);
-                    };
+                    x.Message += delegate (LaneEngine e, string verb, string arg) { if (verb == "@@bye") Log("system lane bye " + arg); };
                 });
         }
         catch (Exception e)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -97,7 +98,11 @@ namespace AdminIN
             catch (Exception e)
             {
                 try { _host.Dispose(); } catch (Exception) { }
-                Fail("start-failed", Texts.StartFailed(Clean(e.Message)), null);
+                // Mono puts the whole command line, knock included, into a Win32Exception's
+                // message; the system's text for its code says what went wrong.
+                Win32Exception w = e as Win32Exception;
+                string why = w != null ? new Win32Exception(w.NativeErrorCode).Message : e.Message;
+                Fail("start-failed", Texts.StartFailed(Clean(why)), null);
                 return;
             }
             bool stop;
@@ -223,12 +228,10 @@ namespace AdminIN
             // Clamped before the cast, as the tray does: shutdown.exe takes at most an hour here.
             int seconds = (int)Math.Max(0, Math.Min(3600, delay));
             lock (_lock) { if (_ended) return; _restarting = true; }
+            // The restart is started before the notice shows, so its Cancel always finds it.
+            int code = RunTool(ShutdownExe(), "/r /t " + seconds.ToString(CultureInfo.InvariantCulture), 30000);
+            _view.Line("shutdown /r /t " + seconds.ToString(CultureInfo.InvariantCulture) + ": " + code.ToString(CultureInfo.InvariantCulture));
             _view.Restart(seconds);
-            new Thread(delegate()
-            {
-                int code = RunTool(ShutdownExe(), "/r /t " + seconds.ToString(CultureInfo.InvariantCulture), 30000);
-                _view.Line("shutdown /r /t " + seconds.ToString(CultureInfo.InvariantCulture) + ": " + code.ToString(CultureInfo.InvariantCulture));
-            }) { IsBackground = true, Name = "restart" }.Start();
         }
 
         private void OnExited()

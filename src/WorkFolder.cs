@@ -83,10 +83,11 @@ namespace AdminIN
 
         public static string DefaultPath(bool elevated)
         {
+            // Places gives the same folders, rooted under the test root in the test layout.
             return elevated
-                ? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                ? System.IO.Path.Combine(Places.ProgramData,
                                          "AdminIN", "visit")
-                : System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                : System.IO.Path.Combine(Places.MyLocalAppData,
                                          "AdminIN", "visit");
         }
 
@@ -140,8 +141,8 @@ namespace AdminIN
             }
             // Extract opens with CreateNew, so a file placed there after the clean-up makes it
             // fail instead of being reused.
-            Extract("agent.ps1", "245C02B3E756897E0A2B518A730C3FBDC20B5E2578E817319F774A303527AD83");
-            Extract("snapshot.ps1", "D5ADD179D2D173EB1C2A5CE11482800E8CBCFFDDDB713673479970C5C302C4D7");
+            Extract("agent.ps1", "2DF7566E1759F840C694456CFE3372484DC00B7ABA8E1C3E474D378A0C960D09");
+            Extract("snapshot.ps1", "2DC470CD03CF09FBB255E5D1E0FCEF7CA51B6E9F33B9607BD23E3E79FA613AE7");
             HostExe = PickHostExe();
         }
 
