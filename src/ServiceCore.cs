@@ -49,7 +49,6 @@ sealed class ServiceCore
     readonly Dictionary<uint, TrayLoss> _losses = new Dictionary<uint, TrayLoss>();
     NamedPipeServerStream _listening;                        // under lock (_trays)
     PcSettings _settings;
-    string _key;
     Wire _wire;
     string _lastCheck = "";
     volatile LiveSession _live;
@@ -65,8 +64,7 @@ sealed class ServiceCore
         try
         {
             _settings = PcSettings.Load(Places.SettingsFile);
-            _key = PcKey.Load(Places.KeyFile);
-            _wire = new Wire(_settings.Base, _key);
+            _wire = new Wire(_settings.Base, PcKey.Load(Places.KeyFile));
         }
         catch (Exception e)
         {
@@ -126,7 +124,7 @@ sealed class ServiceCore
         try { _work.Add(a); } catch (InvalidOperationException) { }
     }
 
-    public void Log(string line)
+    void Log(string line)
     {
         string text = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture) + " " + line;
         lock (_logLock)
@@ -156,13 +154,13 @@ sealed class ServiceCore
         NamedPipeServerStream s = null;
         try
         {
-            // The system and Administrators own the pipe; any signed-in person may talk to it, with
-            // exactly the rights PipeClient asks for, so nobody else can add an instance of it.
+            // The system and Administrators own the pipe. Any signed-in person may read and write
+            // it (ReadWrite leaves out CreateNewInstance), so nobody else can serve its name.
             PipeSecurity sec = new PipeSecurity();
             sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
             sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
             sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
-                PipeAccessRights.ReadWrite | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize, AccessControlType.Allow));
+                PipeAccessRights.ReadWrite | PipeAccessRights.Synchronize, AccessControlType.Allow));
             s = new NamedPipeServerStream(Places.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, sec);
             lock (_trays)
@@ -217,8 +215,6 @@ sealed class ServiceCore
         catch (Exception) { }
         try { t.Pipe.Dispose(); } catch (Exception) { }
         Do(delegate { TrayGone(t); });
-        // After Stop the work queue is closed, and the list is dropped with the process.
-        lock (_trays) { if (_stop.IsCancellationRequested) _trays.Remove(t); }
     }
 
     static void Reply(Tray t, IDictionary<string, object> msg, bool ok, string error)

@@ -99,7 +99,7 @@ namespace AdminIN
             FlowLayoutPanel row = Row(_box);
             _choice.Add(row);
             _accept = Push(row, Texts.ConsentAccept, 150, Look.Kind.Primary);
-            _once = Push(row, Texts.ConsentOnce, 250, Look.Kind.Plain);
+            _once = Push(row, Texts.ConsentOnce, 240, Look.Kind.Plain);
             _closeBox = Push(row, Texts.CloseBox, 110, Look.Kind.Plain);
             _accept.Click += delegate
             {
@@ -135,6 +135,7 @@ namespace AdminIN
             };
             _last = Words(_flow, _small, Look.FogDim, Inner, "");
             _last.AutoEllipsis = true;
+            _last.Height = _small.Height + 4;
 
             _tick.Tick += delegate { Tick(); };
             Fit();
@@ -224,6 +225,9 @@ namespace AdminIN
                 if (_ended) return;
                 Say(_state, Texts.State(code), Look.Snow);
                 if (code == "stopping") _stop.Enabled = false;
+                // Once Quadeno is connected the number has done its work.
+                if (code == "active") _pinFr.Visible = _pinEn.Visible = _pin.Visible = false;
+                Fit();
             });
         }
 
@@ -232,7 +236,7 @@ namespace AdminIN
             Ui(delegate
             {
                 if (_ended) return;
-                _pin.Text = pin;
+                Say(_pin, pin, Look.Glyph);
                 _pinFr.Visible = _pinEn.Visible = _pin.Visible = pin.Length > 0;
                 Fit();
             });
@@ -447,8 +451,10 @@ namespace AdminIN
         {
             _flow.PerformLayout();
             int h = _flow.GetPreferredSize(new Size(Wide, 0)).Height;
-            int most = Screen.PrimaryScreen.WorkingArea.Height - 80;
-            ClientSize = new Size(Wide, Math.Max(160, Math.Min(h, most)));
+            Rectangle area = Screen.FromControl(this).WorkingArea;
+            ClientSize = new Size(Wide, Math.Max(160, Math.Min(h, area.Height - 80)));
+            // A window that grew past the bottom of the screen moves up.
+            if (Bottom > area.Bottom) Top = Math.Max(area.Top, area.Bottom - Height);
         }
     }
 }

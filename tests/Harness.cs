@@ -26,15 +26,16 @@ namespace AdminIN.Tests
         public Run(string root, string args, string user = null, string program = null)
         {
             string exe = program ?? Exe;
+            // runuser gives the user its own HOME, which nobody cannot write; the registry of the
+            // test layout lives under HOME.
             ProcessStartInfo i = user == null
                 ? new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
-                : new ProcessStartInfo("runuser", "-u " + user + " -- mono \"" + exe + "\" " + args);
+                : new ProcessStartInfo("runuser", "-u " + user + " -- env HOME=" + Path.Combine(root, "home-" + user) + " mono \"" + exe + "\" " + args);
             i.UseShellExecute = false;
             i.RedirectStandardInput = i.RedirectStandardOutput = true;
             i.StandardOutputEncoding = new UTF8Encoding(false);
             i.EnvironmentVariables["ADMININ_TEST_ROOT"] = root;
             i.EnvironmentVariables["MONO_IOMAP"] = "all";
-            if (user != null) i.EnvironmentVariables["HOME"] = Path.Combine(root, "home-" + user);
             P = Process.Start(i);
             new Thread(delegate()
             {
@@ -55,7 +56,7 @@ namespace AdminIN.Tests
                 catch (InvalidOperationException) { break; }
                 if (l.StartsWith(prefix, StringComparison.Ordinal)) return l;
             }
-            lock (All) Assert.True(false, "no line '" + prefix + "' in:\n" + string.Join("\n", All));
+            lock (All) Assert.Fail("no line '" + prefix + "' in:\n" + string.Join("\n", All));
             return null;
         }
 
