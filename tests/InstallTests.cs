@@ -124,5 +124,15 @@ namespace AdminIN.Tests
                 Assert.Equal("step log failed: already installed", v.Line("step log "));
             }
         }
+        [Fact]
+        public void A_widen_offer_on_a_visit_is_refused()
+        {
+            using (Run v = new Run(Roots.New(), "--headless"))
+            {
+                string sid = Json.Str(Op.Post("accept", new { pin = v.Line("pin ").Substring(4) }), "sid");
+                Op.Post("consent", new { sid = sid, widen = true });
+                Assert.Equal("step log failed: widen on a visit", v.Line("step log "));
+            }
+        }
     }
 }

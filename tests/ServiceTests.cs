@@ -218,5 +218,12 @@ namespace AdminIN.Tests
             using (Run e = new Run(_pc.Root, "--elevated consent --sid s123 --caps screen,system")) Assert.Equal(0, e.Exit());
             Assert.Contains("system", PcSettings.Load(Places.SettingsFile).Caps);
         }
+        [Fact]
+        public void A_plain_start_of_the_downloaded_copy_continues_in_the_installed_one()
+        {
+            int asked = ((object[])_pc.PcRecord()["events"]).Count(delegate(object e) { return Json.Str((IDictionary<string, object>)e, "what") == "asked"; });
+            using (Run v = new Run(_pc.Root, "")) Assert.Equal(0, v.Exit());
+            Op.Wait(delegate { return ((object[])_pc.PcRecord()["events"]).Count(delegate(object e) { return Json.Str((IDictionary<string, object>)e, "what") == "asked"; }) > asked; });
+        }
     }
 }

@@ -88,5 +88,28 @@ namespace AdminIN.Tests
             Assert.False(Directory.Exists(Places.OldPcDir));
             Assert.True(File.Exists(Path.Combine(other, "AdminIN.lnk")));
         }
+        [Fact]
+        public void Without_the_service_a_request_for_help_says_to_call()
+        {
+            string pc;
+            string root = Installed(out pc);
+            using (Run a = new Run(root, "--ask"))
+            {
+                Assert.Equal("say " + Visit.Clean(Texts.AskedCall), a.Line("say "));
+                Assert.Equal(1, a.Exit());
+            }
+        }
+
+        [Fact]
+        public void A_service_without_settings_ends_by_itself()
+        {
+            string root = Roots.New();
+            Directory.CreateDirectory(Path.Combine(root, "Program Files", "AdminIN"));
+            Directory.CreateDirectory(Path.Combine(root, "ProgramData", "AdminIN-Service", "state"));
+            File.Copy(Run.Exe, Path.Combine(root, "Program Files", "AdminIN", "AdminIN.exe"));
+            using (System.Diagnostics.Process service = InstalledPc.Service(root))
+                Assert.True(service.WaitForExit(30000));
+            Assert.Contains("nothing to serve", File.ReadAllText(Path.Combine(root, "ProgramData", "AdminIN-Service", "state", "service.log")));
+        }
     }
 }

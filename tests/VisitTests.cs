@@ -107,5 +107,59 @@ namespace AdminIN.Tests
                 Assert.Equal(0, v.Exit());
             }
         }
+        [Fact]
+        public void A_restart_not_cancelled_keeps_the_session_for_the_return_visit()
+        {
+            string root = Roots.New();
+            string sid;
+            using (Run v = new Run(root, "--headless --no-admin"))
+            {
+                sid = Json.Str(Op.Post("accept", new { pin = Pin(v) }), "sid");
+                v.Line("state active");
+                Op.Post("restart", new { sid = sid, delay_s = 600 });
+                v.Line("restart ");
+                v.Say("stop");
+                Assert.Equal(0, v.Exit());
+            }
+            // The folder stays with the saved session, which gives the base of the return.
+            Assert.Equal("https://aide.example", WorkFolder.SavedBase(Path.Combine(root, "ProgramData", "AdminIN", "visit")));
+            using (Run back = new Run(root, "--headless --no-admin --back 1"))
+            {
+                back.Line("state active");
+                Assert.Equal("active", Json.Str(Op.Find("visits", "sid", sid), "state"));
+                back.Say("stop");
+                Assert.Equal(0, back.Exit());
+            }
+        }
+
+        [Fact]
+        public void An_engine_that_does_not_match_stops_the_visit_before_it_starts()
+        {
+            // A copy of the program whose embedded agent.ps1 differs by one letter.
+            byte[] exe = File.ReadAllBytes(Run.Exe);
+            byte[] mark = System.Text.Encoding.ASCII.GetBytes("stand-in engine ${ExeVer}: visit");
+            int at = IndexOf(exe, mark);
+            Assert.True(at > 0);
+            exe[at] = (byte)'S';
+            string root = Roots.New();
+            string copy = Path.Combine(root, "AdminIN.exe");
+            File.WriteAllBytes(copy, exe);
+            using (Run v = new Run(root, "--headless --no-admin", null, copy))
+            {
+                Assert.Equal("bye hash-mismatch " + Texts.HashMismatch, v.Line("bye "));
+                Assert.Equal(1, v.Exit());
+            }
+        }
+
+        static int IndexOf(byte[] hay, byte[] needle)
+        {
+            for (int i = 0; i + needle.Length <= hay.Length; i++)
+            {
+                int j = 0;
+                while (j < needle.Length && hay[i + j] == needle[j]) j++;
+                if (j == needle.Length) return i;
+            }
+            return -1;
+        }
     }
 }
