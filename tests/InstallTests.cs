@@ -14,7 +14,10 @@ namespace AdminIN.Tests
         // running at the step that ends the answer.
         internal static Run Offer(string root, string spec, string user = null, bool refuseAnswer = false, string[] caps = null)
         {
-            Run v = new Run(root, "--headless", user);
+            // An ordinary user runs a copy inside the root, since the build folder may be closed to it.
+            string program = null;
+            if (user != null) File.Copy(Run.Exe, program = Path.Combine(root, "AdminIN.exe"));
+            Run v = new Run(root, "--headless", user, program);
             string sid = Json.Str(Op.Post("accept", new { pin = v.Line("pin ").Substring(4) }), "sid");
             Dictionary<string, object> offer = new Dictionary<string, object> { { "sid", sid }, { "refuse_answer", refuseAnswer } };
             if (caps != null) offer["caps"] = caps;

@@ -139,7 +139,9 @@ namespace AdminIN.Tests
                 IDictionary<string, object> ask = t.Event("ask");
                 Assert.Equal("printer", Json.Str(ask, "reason"));
                 DateTime until;
-                Assert.True(Json.TryIso(Json.Str(ask, "until"), out until) && until > DateTime.UtcNow);
+                // The person has two minutes to answer.
+                Assert.True(Json.TryIso(Json.Str(ask, "until"), out until));
+                Assert.InRange((until - DateTime.UtcNow).TotalSeconds, 100, 121);
                 Assert.True(t.Ask("answer", "sid", sid, "allow", false));
                 Assert.Equal("refused", Json.Str(t.Event("ended"), "why"));
                 Op.Wait(delegate { return _pc.ServerHeard("refused"); });
