@@ -592,7 +592,7 @@ namespace AdminIN
             return args.ToString();
         }
 
-        static string Q(string s)
+        internal static string Q(string s)
         {
             // A quote cannot be escaped safely in this command line, so it is refused rather than
             // passed.

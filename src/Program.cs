@@ -321,7 +321,7 @@ namespace AdminIN
         }
 
         // A second start asks the first process to bring its window to the front.
-        static void BringFirstForward(string showName)
+        internal static void BringFirstForward(string showName)
         {
             // Lets the first process, once signalled, take the foreground, which Windows would
             // otherwise refuse to a background process.

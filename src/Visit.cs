@@ -163,24 +163,16 @@ namespace AdminIN
         private string CommandLine(string ps, string home)
         {
             StringBuilder b = new StringBuilder();
-            b.Append(Q(ps))
+            b.Append(LaneEngine.Q(ps))
              .Append(" -NoProfile -NonInteractive -ExecutionPolicy Bypass -File ")
-             .Append(Q(Path.Combine(home, "agent.ps1")));
-            b.Append(" -Hosted -Base ").Append(Q(_o.Base));
-            b.Append(" -Home ").Append(Q(home));
+             .Append(LaneEngine.Q(Path.Combine(home, "agent.ps1")));
+            b.Append(" -Hosted -Base ").Append(LaneEngine.Q(_o.Base));
+            b.Append(" -Home ").Append(LaneEngine.Q(home));
             b.Append(" -ExeVer 2.1.0");
             // Program lets only URL-safe characters into the knock, so it needs no quotes.
             b.Append(" -Knock ").Append(_o.Knock);
             if (_o.Back > 0) b.Append(" -Back ").Append(_o.Back.ToString(CultureInfo.InvariantCulture));
             return b.ToString();
-        }
-
-        private static string Q(string s)
-        {
-            // As LaneEngine quotes: a quote cannot be escaped safely here, and a trailing
-            // backslash would escape the closing quote.
-            if (s.IndexOf('"') >= 0) throw new ArgumentException("a quote in " + s);
-            return "\"" + s.TrimEnd('\\') + "\"";
         }
 
         private void OnLine(string raw)
