@@ -67,22 +67,7 @@ namespace AdminIN
                 if (DateTime.UtcNow >= deadline) throw new IOException("the event " + name + " is held but not served");
                 Thread.Sleep(20);
             }
-            _listener = IpcFolder.NewSocket();
-            try
-            {
-                // A socket file left by a creator that died is in the way of bind.
-                Syscall.unlink(_path);
-                _listener.Bind(new UnixEndPoint(_path));
-                IpcFolder.Publish(_path, eventSecurity);
-                _listener.Listen(16);
-            }
-            catch
-            {
-                _listener.Close();
-                Syscall.unlink(_path);
-                IpcFolder.Unlock(_lock);
-                throw;
-            }
+            _listener = IpcFolder.Listen(_path, eventSecurity, _lock);
             createdNew = true;
             new Thread(AcceptLoop) { IsBackground = true, Name = "event-accept" }.Start();
         }

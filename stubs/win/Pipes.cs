@@ -115,6 +115,28 @@ namespace AdminIN
                 throw new IOException("cannot set the mode of " + socketPath + ": " + Stdlib.GetLastError());
         }
 
+        // A listening socket at path, open to whom Publish says. A socket file left by an owner
+        // that died is in the way of bind; on failure the lock held for the name goes too.
+        public static Socket Listen(string path, CommonObjectSecurity security, int lockFd)
+        {
+            Socket s = NewSocket();
+            try
+            {
+                Syscall.unlink(path);
+                s.Bind(new UnixEndPoint(path));
+                Publish(path, security);
+                s.Listen(16);
+                return s;
+            }
+            catch
+            {
+                s.Close();
+                Syscall.unlink(path);
+                Unlock(lockFd);
+                throw;
+            }
+        }
+
         public static Socket NewSocket()
         {
             return new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
@@ -418,22 +440,7 @@ namespace AdminIN
                         // add instances, but one socket cannot be shared across processes.
                         int fd = IpcFolder.TryLock(path + ".lock");
                         if (fd < 0) throw new IOException("All pipe instances are busy.");
-                        Socket s = IpcFolder.NewSocket();
-                        try
-                        {
-                            // A socket file left by a server that died is in the way of bind.
-                            Syscall.unlink(path);
-                            s.Bind(new UnixEndPoint(path));
-                            IpcFolder.Publish(path, security);
-                            s.Listen(16);
-                        }
-                        catch
-                        {
-                            s.Close();
-                            Syscall.unlink(path);
-                            IpcFolder.Unlock(fd);
-                            throw;
-                        }
+                        Socket s = IpcFolder.Listen(path, security, fd);
                         l = new Listener(path, max, fd, s);
                         Open.Add(path, l);
                     }
