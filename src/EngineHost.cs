@@ -28,9 +28,8 @@ namespace AdminIN
         public void Start(string exe, string commandLine, string workDir, IDictionary<string, string> env)
         {
             string args = commandLine;
-            string q = Quote(exe);
+            string q = "\"" + exe + "\"";
             if (args.StartsWith(q, StringComparison.Ordinal)) args = args.Substring(q.Length).TrimStart();
-            else if (args.StartsWith("\"" + exe + "\"", StringComparison.Ordinal)) args = args.Substring(exe.Length + 2).TrimStart();
             ProcessStartInfo psi = new ProcessStartInfo(exe, args)
             {
                 UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = workDir,
