@@ -324,7 +324,7 @@ sealed class ServiceCore
     /// access (connect to ask, checks off) and its own notices. Null when
     /// the request may be taken, else why not.
     /// </summary>
-    internal static string SetRefusal(IDictionary<string, object> msg)
+    static string SetRefusal(IDictionary<string, object> msg)
     {
         int n = 0;
         foreach (KeyValuePair<string, object> kv in msg)
@@ -498,11 +498,31 @@ sealed class ServiceCore
         catch (OperationCanceledException) { }
     }
 
-    void Post(string sid, string what, params object[] kv)
+    void Post(string sid, string what, params object[] kv) { _events.Add(Event(sid, what, kv)); }
+
+    static Dictionary<string, object> Event(string sid, string what, object[] kv)
     {
         Dictionary<string, object> d = new Dictionary<string, object> { { "sid", sid }, { "what", what } };
         for (int i = 0; i + 1 < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-        _events.Add(d);
+        return d;
+    }
+
+    /// <summary>
+    /// The service's last event, posted here and not queued: the service ends
+    /// right after, its poster with it. A live session ends on the server
+    /// first, or the server would keep it open.
+    /// </summary>
+    void PostLast(string what, params object[] kv)
+    {
+        LiveSession l = _live;
+        List<Dictionary<string, object>> last = new List<Dictionary<string, object>>();
+        if (l != null) last.Add(Event(l.Sid, "ended", new object[] { "why", what }));
+        last.Add(Event("", what, kv));
+        foreach (Dictionary<string, object> d in last)
+        {
+            try { _wire.Post(PcPath("/c/standby/event"), d, 5000, CancellationToken.None); }
+            catch (Exception e) { Log("event " + d["what"] + " not posted: " + e.Message); }
+        }
     }
 
     void OnServer(IDictionary<string, object> ev)
@@ -794,9 +814,7 @@ sealed class ServiceCore
         _ending = true;
         Log("uninstalling (" + why + ")");
         ToTrays(Ev("uninstalling", "why", why), null);
-        // Posted here and not queued: the service ends right after.
-        try { _wire.Post(PcPath("/c/standby/event"), new Dictionary<string, object> { { "sid", "" }, { "what", "uninstalling" }, { "why", why } }, 5000, CancellationToken.None); }
-        catch (Exception e) { Log("event uninstalling not posted: " + e.Message); }
+        PostLast("uninstalling", "why", why);
         _onEnd();
     }
 
@@ -831,8 +849,7 @@ sealed class ServiceCore
         if (Linked().Count > 0)
             try { StateFiles.Write(Places.StartTrayMarker, ""); } catch (Exception) { }
         ToTrays(Ev("update"), null);
-        try { _wire.Post(PcPath("/c/standby/event"), new Dictionary<string, object> { { "sid", "" }, { "what", "updated" } }, 5000, CancellationToken.None); }
-        catch (Exception e) { Log("event updated not posted: " + e.Message); }
+        PostLast("updated");
         _onEnd();
     }
 }

@@ -452,7 +452,11 @@ namespace AdminIN
             _flow.PerformLayout();
             int h = _flow.GetPreferredSize(new Size(Wide, 0)).Height;
             Rectangle area = Screen.FromControl(this).WorkingArea;
-            ClientSize = new Size(Wide, Math.Max(160, Math.Min(h, area.Height - 80)));
+            int high = area.Height - 80;
+            // A window capped in height scrolls: its vertical bar needs width of its own, or a
+            // horizontal bar appears.
+            int wide = h > high ? Wide + SystemInformation.VerticalScrollBarWidth : Wide;
+            ClientSize = new Size(wide, Math.Max(160, Math.Min(h, high)));
             // A window that grew past the bottom of the screen moves up.
             if (Bottom > area.Bottom) Top = Math.Max(area.Top, area.Bottom - Height);
         }

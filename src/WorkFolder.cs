@@ -141,7 +141,7 @@ namespace AdminIN
             }
             // Extract opens with CreateNew, so a file placed there after the clean-up makes it
             // fail instead of being reused.
-            Extract("agent.ps1", "2DF7566E1759F840C694456CFE3372484DC00B7ABA8E1C3E474D378A0C960D09");
+            Extract("agent.ps1", "470E45A7C46F41F9F14B06A0F9560BEF26C5056B1F0896795727E6D733FC03A1");
             Extract("snapshot.ps1", "2DC470CD03CF09FBB255E5D1E0FCEF7CA51B6E9F33B9607BD23E3E79FA613AE7");
             HostExe = PickHostExe();
         }

@@ -55,6 +55,12 @@ namespace AdminIN.Tests
             { return Json.Str(e, "what") == what && (sid == null || Json.Str(e, "sid") == sid) && (lane == null || Json.Str(e, "lane") == lane); });
         }
 
+        // How many events of that kind the service posted.
+        public int Heard(string what)
+        {
+            return ((object[])PcRecord()["events"]).Count(delegate(object e) { return Json.Str((IDictionary<string, object>)e, "what") == what; });
+        }
+
         public void Dispose()
         {
             if (!_service.HasExited) { Roots.Sh("kill", _service.Id.ToString()); _service.WaitForExit(30000); }
@@ -200,14 +206,19 @@ namespace AdminIN.Tests
         }
 
         [Fact]
-        public void Asking_for_help_tells_the_server()
+        public void An_ordinary_user_asking_for_help_tells_the_server_through_the_service()
         {
-            using (Run a = new Run(_pc.Root, "--ask"))
+            // The service runs as root; the person who asks is an ordinary user.
+            string home = Path.Combine(_pc.Root, "home-nobody");
+            Directory.CreateDirectory(home);
+            Roots.Sh("chmod", "777 " + home);
+            int asked = _pc.Heard("asked");
+            using (Run a = new Run(_pc.Root, "--ask", "nobody"))
             {
                 Assert.Equal("say " + Visit.Clean(Texts.AskedTold), a.Line("say "));
                 Assert.Equal(0, a.Exit());
             }
-            Assert.True(_pc.ServerHeard("asked"));
+            Op.Wait(delegate { return _pc.Heard("asked") > asked; });
         }
 
         [Fact]
@@ -223,9 +234,9 @@ namespace AdminIN.Tests
         [Fact]
         public void A_plain_start_of_the_downloaded_copy_continues_in_the_installed_one()
         {
-            int asked = ((object[])_pc.PcRecord()["events"]).Count(delegate(object e) { return Json.Str((IDictionary<string, object>)e, "what") == "asked"; });
+            int asked = _pc.Heard("asked");
             using (Run v = new Run(_pc.Root, "")) Assert.Equal(0, v.Exit());
-            Op.Wait(delegate { return ((object[])_pc.PcRecord()["events"]).Count(delegate(object e) { return Json.Str((IDictionary<string, object>)e, "what") == "asked"; }) > asked; });
+            Op.Wait(delegate { return _pc.Heard("asked") > asked; });
         }
     }
 }

@@ -38,12 +38,14 @@ namespace AdminIN.Tests
         [Fact]
         public void The_service_takes_an_uninstall_and_the_worker_removes_everything()
         {
-            string pc;
+            string pc, sid;
             string root = Installed(out pc);
             using (System.Diagnostics.Process service = InstalledPc.Service(root))
             {
                 string log = Path.Combine(root, "ProgramData", "AdminIN-Service", "state", "service.log");
                 Op.Wait(delegate { return File.Exists(log) && File.ReadAllText(log).Contains("serving PC"); });
+                sid = Json.Str(Op.Post("session", new { pc = pc, purpose = "help" }), "sid");
+                Op.Wait(delegate { return Json.Str(Op.Find("sessions", "sid", sid), "state") == "live"; });
                 using (Run u = new Run(root, "--uninstall"))
                 {
                     Assert.Equal("say " + Texts.Uninstalling, u.Line("say "));
@@ -52,6 +54,8 @@ namespace AdminIN.Tests
                 // The service ends by itself, and the worker waits for it.
                 Assert.True(service.WaitForExit(30000));
             }
+            // The help session under way ends on the server before the service does.
+            Assert.Equal("ended", Json.Str(Op.Find("sessions", "sid", sid), "state"));
             AssertRemoved(root);
         }
 

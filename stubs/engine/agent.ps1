@@ -1,6 +1,6 @@
 # Stand-in for AdminIN's engine (agent.ps1), not the real agent: a plain PowerShell 7 script that
 # speaks the program's line protocol on stdin/stdout and the stand-in server's protocol over HTTPS
-# (/tmp/adminin/DESIGN.md), so that visits and lanes run here. Jobs are announced and reported
+# (stubs/server/server.py), so that visits and lanes run here. Jobs are announced and reported
 # done; only "snapshot" does real work (snapshot.ps1, read-only).
 #   visit: -Hosted -Base B -Home H -ExeVer V -Knock K [-Back N]
 #   lane:  -Hosted -Base B -Home H -ExeVer V -Sid S -Lane desktop|system -Caps "a,b" [-Purpose consent|check] [-Back N]
@@ -122,7 +122,6 @@ function Snapshot() {
 function RunJob($e) {
     $kind = [string](Prop $e 'kind')
     $id = [string](Prop $e 'id')
-    Say "job $kind $id"
     Say ('@@job ' + (J ([ordered]@{ kind = $kind; id = $id })))
     $body = (Who) + ',"id":' + (J $id)
     if ($kind -eq 'snapshot') { $body += ',"result":' + (Snapshot) }

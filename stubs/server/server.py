@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 # Stand-in for Quadeno's server at https://aide.example, not the real one: a plain HTTPS JSON
-# server (Python standard library only, state in memory) that speaks the visit, lane and standby
-# protocol of /tmp/adminin/DESIGN.md to the engine stand-in and the service, and has an operator
+# server (Python standard library only, state in memory) that speaks a visit, lane and standby
+# protocol of its own (the routes below) to the engine stand-in and the service, and has an operator
 # side (/op/...) that a test or a person drives with curl: accept a visit by PIN, run a job, offer
 # consent, end, restart, start sessions on an installed PC, uninstall, update, go offline.
 import argparse
@@ -58,9 +58,6 @@ class State:
     def __init__(self):
         self.lock = threading.Lock()
         self.changed = threading.Condition(self.lock)
-        self.reset()
-
-    def reset(self):
         self.visits = {}        # sid -> visit
         self.sessions = {}      # sid -> standby session
         self.pcs = {}           # pc id -> installed PC
@@ -229,6 +226,8 @@ def v_start(st, body, q, auth):
         old["back"] = back
         old["bye"] = None
         old["queue"] = []
+        # The restart is over: the next end of this visit is its own.
+        old["restarts"] = []
         old["state"] = "active" if old["accepted_at"] else "pending"
         if old["state"] == "active":
             old["queue"].append({"what": "accepted"})
@@ -352,8 +351,8 @@ def l_poll(st, body, q, auth):
     name = text(body, "lane") or "desktop"
     lane = st.lane(s, name)
     lane["polled"] = now_iso()
-    if lane["state"] == "waiting":
-        lane["state"] = "running"
+    # A lane that polls runs, also one that comes back after it ended (-Back 1).
+    lane["state"] = "running"
     if s["state"] in ("ended", "stopped", "done") and not lane["queue"]:
         lane["queue"].append({"what": "end"})
     st.wait(lambda: bool(lane["queue"]), body)
@@ -590,12 +589,6 @@ def op_update(st, body, q, auth):
     return {"ok": True}
 
 
-def op_reset(st, body, q, auth):
-    st.reset()
-    st.changed.notify_all()
-    return {"ok": True}
-
-
 ROUTES = {
     ("POST", "/v/start"): v_start, ("POST", "/v/poll"): v_poll, ("POST", "/v/done"): v_done,
     ("POST", "/v/consent"): v_consent, ("POST", "/v/bye"): v_bye,
@@ -603,14 +596,14 @@ ROUTES = {
     ("POST", "/l/consent"): l_consent, ("POST", "/l/bye"): l_bye,
     ("POST", "/c/standby/poll"): c_poll, ("POST", "/c/standby/event"): c_event,
     ("POST", "/c/standby/update"): c_update,
-    ("GET", "/op/state"): op_state, ("POST", "/op/state"): op_state,
+    ("GET", "/op/state"): op_state,
     ("POST", "/op/accept"): op_accept, ("POST", "/op/refuse"): op_close_visit("refused", "refused"),
     ("POST", "/op/expire"): op_close_visit("expired", "expired"), ("POST", "/op/job"): op_job,
     ("POST", "/op/consent"): op_consent, ("POST", "/op/end"): op_end,
     ("POST", "/op/restart"): op_restart, ("POST", "/op/offline"): op_offline,
     ("POST", "/op/session"): op_session, ("POST", "/op/stop"): op_stop,
     ("POST", "/op/restart-pc"): op_restart_pc, ("POST", "/op/uninstall"): op_uninstall,
-    ("POST", "/op/update"): op_update, ("POST", "/op/reset"): op_reset,
+    ("POST", "/op/update"): op_update,
 }
 
 

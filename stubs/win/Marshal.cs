@@ -29,32 +29,20 @@ namespace AdminIN
         public static IntPtr AllocHGlobal(int cb) { return M.AllocHGlobal(cb); }
         public static void FreeHGlobal(IntPtr hglobal) { M.FreeHGlobal(hglobal); }
 
-        public static byte ReadByte(IntPtr ptr) { return M.ReadByte(ptr); }
         public static byte ReadByte(IntPtr ptr, int ofs) { return M.ReadByte(ptr, ofs); }
-        public static int ReadInt32(IntPtr ptr) { return M.ReadInt32(ptr); }
         public static int ReadInt32(IntPtr ptr, int ofs) { return M.ReadInt32(ptr, ofs); }
-        public static long ReadInt64(IntPtr ptr) { return M.ReadInt64(ptr); }
-        public static long ReadInt64(IntPtr ptr, int ofs) { return M.ReadInt64(ptr, ofs); }
-        public static IntPtr ReadIntPtr(IntPtr ptr) { return M.ReadIntPtr(ptr); }
         public static IntPtr ReadIntPtr(IntPtr ptr, int ofs) { return M.ReadIntPtr(ptr, ofs); }
 
-        public static void WriteByte(IntPtr ptr, byte val) { M.WriteByte(ptr, val); }
         public static void WriteByte(IntPtr ptr, int ofs, byte val) { M.WriteByte(ptr, ofs, val); }
-        public static void WriteInt32(IntPtr ptr, int val) { M.WriteInt32(ptr, val); }
         public static void WriteInt32(IntPtr ptr, int ofs, int val) { M.WriteInt32(ptr, ofs, val); }
-        public static void WriteInt64(IntPtr ptr, long val) { M.WriteInt64(ptr, val); }
         public static void WriteInt64(IntPtr ptr, int ofs, long val) { M.WriteInt64(ptr, ofs, val); }
-        public static void WriteIntPtr(IntPtr ptr, IntPtr val) { M.WriteIntPtr(ptr, val); }
         public static void WriteIntPtr(IntPtr ptr, int ofs, IntPtr val) { M.WriteIntPtr(ptr, ofs, val); }
 
         public static void Copy(byte[] source, int startIndex, IntPtr destination, int length) { M.Copy(source, startIndex, destination, length); }
-        public static void Copy(IntPtr source, byte[] destination, int startIndex, int length) { M.Copy(source, destination, startIndex, length); }
 
         public static void StructureToPtr(object structure, IntPtr ptr, bool fDeleteOld) { M.StructureToPtr(structure, ptr, fDeleteOld); }
         public static object PtrToStructure(IntPtr ptr, Type structureType) { return M.PtrToStructure(ptr, structureType); }
-        public static T PtrToStructure<T>(IntPtr ptr) { return M.PtrToStructure<T>(ptr); }
 
-        public static string PtrToStringUni(IntPtr ptr) { return M.PtrToStringUni(ptr); }
         public static string PtrToStringUni(IntPtr ptr, int len) { return M.PtrToStringUni(ptr, len); }
         public static IntPtr StringToHGlobalUni(string s) { return M.StringToHGlobalUni(s); }
     }

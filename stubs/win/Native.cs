@@ -825,8 +825,8 @@ namespace AdminIN
         }
 
         // Under Mono the image of a process is the .exe on its command line (the first one that is
-        // not mono-service's own), taken against the process's working folder; any other process's
-        // is its executable.
+        // not mono-service's own), a relative one taken against the process's working folder, which
+        // only its own account may read; any other process's is its executable.
         private static string ImageOf(int pid)
         {
             string proc = "/proc/" + pid;
@@ -842,7 +842,7 @@ namespace AdminIN
                             name.Equals("mono-service.exe", StringComparison.OrdinalIgnoreCase) ||
                             name.Equals("mono-service2.exe", StringComparison.OrdinalIgnoreCase))
                             continue;
-                        string cwd = UnixPath.TryReadLink(proc + "/cwd");
+                        string cwd = Path.IsPathRooted(argv[i]) ? "/" : UnixPath.TryReadLink(proc + "/cwd");
                         return cwd != null ? Path.GetFullPath(Path.Combine(cwd, argv[i])) : null;
                     }
                 }

@@ -208,7 +208,6 @@ namespace AdminIN
     {
         protected readonly object Gate = new object();
         private volatile Socket _conn;
-        private volatile bool _broken;
         private volatile bool _disposed;
         private readonly bool _canRead, _canWrite;
         private readonly IntPtr _handle;
@@ -234,8 +233,6 @@ namespace AdminIN
             }
         }
 
-        public bool IsConnected { get { return _conn != null && !_broken; } }
-
         // Takes a newly connected socket, or closes it when this end was disposed meanwhile.
         protected void Attach(Socket s)
         {
@@ -247,7 +244,6 @@ namespace AdminIN
                     throw new ObjectDisposedException(GetType().Name);
                 }
                 _conn = s;
-                _broken = false;
             }
         }
 
@@ -279,15 +275,12 @@ namespace AdminIN
             if (count == 0) return 0;
             try
             {
-                int n = s.Receive(buffer, offset, count, SocketFlags.None);
-                if (n == 0) _broken = true;
-                return n;
+                return s.Receive(buffer, offset, count, SocketFlags.None);
             }
             catch (SocketException e)
             {
                 // A peer that closed with data still unread here resets the socket; Windows
                 // reports that as a broken pipe, which PipeStream reads as the end.
-                _broken = true;
                 if (e.SocketErrorCode == SocketError.ConnectionReset) return 0;
                 throw new IOException(e.Message, e);
             }
@@ -307,7 +300,6 @@ namespace AdminIN
             }
             catch (SocketException e)
             {
-                _broken = true;
                 throw new IOException(e.Message, e);
             }
         }

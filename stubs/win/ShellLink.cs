@@ -14,20 +14,16 @@ namespace AdminIN
         private sealed class ShellLink : IShellLinkW, IPersistFile
         {
             // The ShellLinkHeader of [MS-SHLLINK] is 76 bytes; LinkHeader is its first 20 (size
-            // and CLSID). The fields kept here sit at these offsets.
+            // and CLSID). The fields written here sit at these offsets.
             private const int HeaderSize = 76;
-            private const int FlagsAt = 20, IconIndexAt = 56, ShowCommandAt = 60, HotKeyAt = 64;
+            private const int FlagsAt = 20, IconIndexAt = 56, ShowCommandAt = 60;
+            private const int SW_SHOWNORMAL = 1;
             // LinkFlags that say which strings follow the header, all in UTF-16.
             private const int HasName = 0x4, HasRelativePath = 0x8, HasWorkingDir = 0x10,
                 HasArguments = 0x20, HasIconLocation = 0x40, IsUnicode = 0x80;
-            private static readonly Guid Clsid = new Guid("00021401-0000-0000-C000-000000000046");
 
             private string _path = "", _args = "", _dir = "", _description = "", _icon = "";
             private int _iconIndex;
-            private int _showCmd = 1;   // SW_SHOWNORMAL
-            private short _hotkey;
-            private string _file;
-            private bool _dirty;
 
             // Values longer than the caller's buffer come back cut short, as the shell's do.
             private static void Put(StringBuilder b, int cch, string value)
@@ -42,51 +38,42 @@ namespace AdminIN
                 if (fd != IntPtr.Zero) throw new NotSupportedException();
                 Put(file, cch, _path);
             }
-            public void SetPath(string file) { _path = file ?? ""; _dirty = true; }
+            public void SetPath(string file) { _path = file ?? ""; }
 
+            // Only what the program sets or reads back is kept; the members it never calls throw.
             public void GetIDList(out IntPtr pidl) { throw new NotSupportedException(); }
             public void SetIDList(IntPtr pidl) { throw new NotSupportedException(); }
 
-            public void GetDescription(StringBuilder name, int cch) { Put(name, cch, _description); }
-            public void SetDescription(string name) { _description = name ?? ""; _dirty = true; }
+            public void GetDescription(StringBuilder name, int cch) { throw new NotSupportedException(); }
+            public void SetDescription(string name) { _description = name ?? ""; }
 
             public void GetWorkingDirectory(StringBuilder dir, int cch) { Put(dir, cch, _dir); }
-            public void SetWorkingDirectory(string dir) { _dir = dir ?? ""; _dirty = true; }
+            public void SetWorkingDirectory(string dir) { _dir = dir ?? ""; }
 
             public void GetArguments(StringBuilder args, int cch) { Put(args, cch, _args); }
-            public void SetArguments(string args) { _args = args ?? ""; _dirty = true; }
+            public void SetArguments(string args) { _args = args ?? ""; }
 
-            public void GetHotkey(out short hotkey) { hotkey = _hotkey; }
-            public void SetHotkey(short hotkey) { _hotkey = hotkey; _dirty = true; }
+            public void GetHotkey(out short hotkey) { throw new NotSupportedException(); }
+            public void SetHotkey(short hotkey) { throw new NotSupportedException(); }
 
-            public void GetShowCmd(out int cmd) { cmd = _showCmd; }
-            public void SetShowCmd(int cmd) { _showCmd = cmd; _dirty = true; }
+            public void GetShowCmd(out int cmd) { throw new NotSupportedException(); }
+            public void SetShowCmd(int cmd) { throw new NotSupportedException(); }
 
-            public void GetIconLocation(StringBuilder path, int cch, out int index)
-            {
-                Put(path, cch, _icon);
-                index = _iconIndex;
-            }
-            public void SetIconLocation(string path, int index) { _icon = path ?? ""; _iconIndex = index; _dirty = true; }
+            public void GetIconLocation(StringBuilder path, int cch, out int index) { throw new NotSupportedException(); }
+            public void SetIconLocation(string path, int index) { _icon = path ?? ""; _iconIndex = index; }
 
             public void SetRelativePath(string rel, uint reserved) { throw new NotSupportedException(); }
             public void Resolve(IntPtr hwnd, uint flags) { throw new NotSupportedException(); }
 
-            public void GetClassID(out Guid pClassID) { pClassID = Clsid; }
-
-            // S_OK (0) when there are changes to save, S_FALSE (1) when not.
-            public int IsDirty() { return _dirty ? 0 : 1; }
-
-            public void GetCurFile(out string ppszFileName) { ppszFileName = _file; }
-
-            // Saving leaves no file open, so there is nothing to let go of afterwards.
-            public void SaveCompleted(string pszFileName) { }
+            public void GetClassID(out Guid pClassID) { throw new NotSupportedException(); }
+            public int IsDirty() { throw new NotSupportedException(); }
+            public void GetCurFile(out string ppszFileName) { throw new NotSupportedException(); }
+            public void SaveCompleted(string pszFileName) { throw new NotSupportedException(); }
 
             // With no ID list or LinkInfo written, the target goes in the relative-path string,
             // where an absolute path stands for itself.
             public void Save(string pszFileName, bool fRemember)
             {
-                string file = pszFileName ?? _file;
                 int flags = IsUnicode;
                 string[] strings = new string[] { _description, _path, _dir, _args, _icon };
                 int[] bits = new int[] { HasName, HasRelativePath, HasWorkingDir, HasArguments, HasIconLocation };
@@ -96,8 +83,7 @@ namespace AdminIN
                 Array.Copy(LinkHeader, header, LinkHeader.Length);
                 BitConverter.GetBytes(flags).CopyTo(header, FlagsAt);
                 BitConverter.GetBytes(_iconIndex).CopyTo(header, IconIndexAt);
-                BitConverter.GetBytes(_showCmd).CopyTo(header, ShowCommandAt);
-                BitConverter.GetBytes(_hotkey).CopyTo(header, HotKeyAt);
+                BitConverter.GetBytes(SW_SHOWNORMAL).CopyTo(header, ShowCommandAt);
 
                 using (MemoryStream m = new MemoryStream())
                 using (BinaryWriter w = new BinaryWriter(m, Encoding.Unicode))
@@ -113,9 +99,8 @@ namespace AdminIN
                     // The empty extra-data block ends the file.
                     w.Write(0);
                     w.Flush();
-                    File.WriteAllBytes(file, m.ToArray());
+                    File.WriteAllBytes(pszFileName, m.ToArray());
                 }
-                if (fRemember) { _file = file; _dirty = false; }
             }
 
             public void Load(string pszFileName, int dwMode)
@@ -135,11 +120,6 @@ namespace AdminIN
                     _args = (flags & HasArguments) != 0 ? Text(r) : "";
                     _icon = (flags & HasIconLocation) != 0 ? Text(r) : "";
                 }
-                _iconIndex = BitConverter.ToInt32(data, IconIndexAt);
-                _showCmd = BitConverter.ToInt32(data, ShowCommandAt);
-                _hotkey = BitConverter.ToInt16(data, HotKeyAt);
-                _file = pszFileName;
-                _dirty = false;
             }
 
             private static string Text(BinaryReader r)
