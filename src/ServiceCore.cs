@@ -490,12 +490,15 @@ sealed class ServiceCore
         try
         {
             foreach (Dictionary<string, object> d in _events.GetConsumingEnumerable(_stop.Token))
-            {
-                try { _wire.Post(PcPath("/c/standby/event"), d, 10000, _stop.Token); }
-                catch (Exception e) { Log("event " + d["what"] + " not posted: " + e.Message); }
-            }
+                PostNow(d, 10000, _stop.Token);
         }
         catch (OperationCanceledException) { }
+    }
+
+    void PostNow(Dictionary<string, object> d, int ms, CancellationToken token)
+    {
+        try { _wire.Post(PcPath("/c/standby/event"), d, ms, token); }
+        catch (Exception e) { Log("event " + d["what"] + " not posted: " + e.Message); }
     }
 
     void Post(string sid, string what, params object[] kv) { _events.Add(Event(sid, what, kv)); }
@@ -515,14 +518,8 @@ sealed class ServiceCore
     void PostLast(string what, params object[] kv)
     {
         LiveSession l = _live;
-        List<Dictionary<string, object>> last = new List<Dictionary<string, object>>();
-        if (l != null) last.Add(Event(l.Sid, "ended", new object[] { "why", what }));
-        last.Add(Event("", what, kv));
-        foreach (Dictionary<string, object> d in last)
-        {
-            try { _wire.Post(PcPath("/c/standby/event"), d, 5000, CancellationToken.None); }
-            catch (Exception e) { Log("event " + d["what"] + " not posted: " + e.Message); }
-        }
+        if (l != null) PostNow(Event(l.Sid, "ended", new object[] { "why", what }), 5000, CancellationToken.None);
+        PostNow(Event("", what, kv), 5000, CancellationToken.None);
     }
 
     void OnServer(IDictionary<string, object> ev)

@@ -81,13 +81,17 @@ class State:
             if pin not in used:
                 return pin
 
-    def visit(self, body):
-        v = self.visits.get(text(body, "sid"))
-        if v is None:
-            raise Fail(404, "unknown visit")
-        if not hmac.compare_digest(v["key"], text(body, "key")):
+    def keyed(self, table, what, body):
+        """The visit or session that the engine names by sid, once its key matches."""
+        x = table.get(text(body, "sid"))
+        if x is None:
+            raise Fail(404, "unknown " + what)
+        if not hmac.compare_digest(x["key"], text(body, "key")):
             raise Fail(401, "bad key")
-        return v
+        return x
+
+    def visit(self, body):
+        return self.keyed(self.visits, "visit", body)
 
     def visit_by(self, body):
         """The visit an operator names by PIN (spaces optional) or by sid."""
@@ -103,12 +107,7 @@ class State:
         raise Fail(404, "no open visit with that pin")
 
     def session(self, body):
-        s = self.sessions.get(text(body, "sid"))
-        if s is None:
-            raise Fail(404, "unknown session")
-        if not hmac.compare_digest(s["key"], text(body, "key")):
-            raise Fail(401, "bad key")
-        return s
+        return self.keyed(self.sessions, "session", body)
 
     def lane(self, s, name):
         if name not in s["lanes"]:
