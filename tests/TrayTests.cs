@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace AdminIN.Tests
@@ -29,6 +30,31 @@ namespace AdminIN.Tests
                 tray.Line("line desktop lane ended");
                 tray.Dispose();
             }
+        }
+
+        [Fact]
+        public void A_start_from_the_Start_menu_shows_the_whole_menu_once_the_service_answers()
+        {
+            using (Run tray = new Run(_pc.Root, "--tray --menu"))
+            {
+                tray.Line("line connected to the service");
+                Op.Wait(MenuWhole);
+                tray.Dispose();
+            }
+        }
+
+        // The whole menu is a window of more than the status line that stands inside the screen;
+        // the screen itself starts at the top and is left out.
+        static bool MenuWhole()
+        {
+            int height = int.Parse(Roots.Sh("xdotool", "getdisplaygeometry").Split(' ')[1]);
+            foreach (Match w in Regex.Matches(Roots.Sh("xdotool", "search --onlyvisible --name \"\" getwindowgeometry %@"),
+                @"Position: -?\d+,(-?\d+)[^\n]*\n\s*Geometry: \d+x(\d+)"))
+            {
+                int top = int.Parse(w.Groups[1].Value), h = int.Parse(w.Groups[2].Value);
+                if (h > 100 && top > 0 && top + h <= height) return true;
+            }
+            return false;
         }
 
         [Fact]
