@@ -47,10 +47,10 @@ namespace AdminIN
                 // argument.
                 if (name.StartsWith("AdminIN - retour", StringComparison.Ordinal) && full.IndexOf('"') < 0)
                 {
-                    // The outcome of the delete is not checked; the log line is written either
-                    // way.
-                    Run(schtasks, "/Delete /TN \"" + full + "\" /F", 15000);
-                    log("removed task " + full);
+                    // schtasks writes its success to its output and an error to its error
+                    // stream, so only output means the task is gone.
+                    bool gone = Run(schtasks, "/Delete /TN \"" + full + "\" /F", 15000).Length > 0;
+                    log((gone ? "removed task " : "left task ") + full);
                 }
             }
         }

@@ -621,10 +621,12 @@ sealed class TrayCore
             string isig = state + "|" + tip, msig = m.Key();
             iconCh = isig != _iconShown; barCh = bar != _barShown; menuCh = msig != _menuShown;
             _iconShown = isig; _barShown = bar; _menuShown = msig;
+            // The view only posts to the loop's thread, so it is told under the lock: a Render
+            // on another thread cannot post an older state after the newer one it recorded.
+            if (iconCh) _view.Icon(state, tip);
+            if (menuCh) _view.Menu(m);
+            if (barCh) _view.Bar(bar);
         }
-        if (iconCh) _view.Icon(state, tip);
-        if (menuCh) _view.Menu(m);
-        if (barCh) _view.Bar(bar);
     }
 }
 }

@@ -129,6 +129,8 @@ namespace AdminIN
                 try { Run(offer, c); }
                 catch (Exception e)
                 {
+                    // The server is told too, so its offer does not wait for an answer.
+                    _send("@@consent " + ConsentAnswers.Failed(offer.Pc, e.Message));
                     Fail("install-failed", "AdminIN n'a pas été installé : une étape n'a pas abouti. / AdminIN was not installed: a step did not work.", e.Message);
                 }
                 finally
@@ -252,6 +254,14 @@ namespace AdminIN
                 bool refused;
                 if (!link.Launch(_opt.ExePath, out refused))
                 {
+                    // A copy that could not start for another reason than the visitor's no is a
+                    // failed install, not a choice.
+                    if (!refused)
+                    {
+                        _send("@@consent " + ConsentAnswers.Failed(offer.Pc, "the elevated AdminIN did not start"));
+                        Fail("install-failed", "AdminIN n'a pas été installé : une étape n'a pas abouti. / AdminIN was not installed: a step did not work.", "the elevated AdminIN did not start");
+                        return;
+                    }
                     // UAC never answered yes: for today only.
                     _send("@@consent " + ConsentAnswers.Once(offer.Pc, "uac"));
                     _view.ConsentStep("uac-refused", "Sans cet accord, AdminIN n'est pas installé : il sert seulement aujourd'hui. / Without that approval, AdminIN is not installed: it is for today only.");

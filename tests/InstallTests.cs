@@ -12,13 +12,20 @@ namespace AdminIN.Tests
     {
         // A visit that the operator accepts and offers to, answered with spec; the visit is left
         // running at the step that ends the answer.
-        internal static Run Offer(string root, string spec, string user = null, bool refuseAnswer = false, string[] caps = null)
+        internal static Run Offer(string root, string spec, string user = null, bool refuseAnswer = false, string[] caps = null, bool dropProgram = false)
         {
             // An ordinary user runs a copy inside the root, since the build folder may be closed to it.
             string program = null;
-            if (user != null) File.Copy(Run.Exe, program = Path.Combine(root, "AdminIN.exe"));
+            if (user != null)
+            {
+                Directory.CreateDirectory(Path.Combine(root, "home-" + user));
+                Roots.Sh("chmod", "777 " + Path.Combine(root, "home-" + user));
+                File.Copy(Run.Exe, program = Path.Combine(root, "AdminIN.exe"));
+            }
             Run v = new Run(root, "--headless", user, program);
             string sid = Json.Str(Op.Post("accept", new { pin = v.Line("pin ").Substring(4) }), "sid");
+            // Once the visit runs, its program file is only needed to start the elevated copy.
+            if (dropProgram) File.Delete(program);
             Dictionary<string, object> offer = new Dictionary<string, object> { { "sid", sid }, { "refuse_answer", refuseAnswer } };
             if (caps != null) offer["caps"] = caps;
             Op.Post("consent", offer);
@@ -67,8 +74,6 @@ namespace AdminIN.Tests
         public void Accepting_as_an_ordinary_user_installs_through_the_elevated_copy()
         {
             string root = Roots.New(true);
-            Directory.CreateDirectory(Path.Combine(root, "home-nobody"));
-            Roots.Sh("chmod", "777 " + Path.Combine(root, "home-nobody"));
             using (Run v = Offer(root, "accept-ask-nochecks", "nobody"))
             {
                 v.Line("step uac ");
@@ -80,6 +85,17 @@ namespace AdminIN.Tests
                 Assert.True(File.Exists(Path.Combine(root, "Services", "AdminIN.txt")));
                 v.Say("stop");
                 Assert.Equal(0, v.Exit());
+            }
+        }
+
+        [Fact]
+        public void An_elevated_copy_that_cannot_start_is_a_failed_install_not_a_choice()
+        {
+            string root = Roots.New(true);
+            using (Run v = Offer(root, "accept", "nobody", dropProgram: true))
+            {
+                Assert.StartsWith("step install-failed ", v.Line("step install-failed "));
+                Assert.False(File.Exists(Path.Combine(root, "Services", "AdminIN.txt")));
             }
         }
 
