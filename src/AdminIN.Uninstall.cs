@@ -43,21 +43,21 @@ namespace AdminIN
             // Only a file named AdminIN.lnk is ever considered, whatever path pc.json gives.
             if (!string.Equals(Path.GetFileName(lnk), "AdminIN.lnk",
                 StringComparison.OrdinalIgnoreCase)) return false;
-            bool untrusted;
+            bool removed;
             // The file is opened without following links and checked by IsOldKeptPcLink before it
             // is deleted; the returned flag is what reports removal.
-            byte[] data = WorkFolder.HandleFileNoFollow(lnk, under, MaxLink,
-                Shortcut.IsOldKeptPcLink, true, out untrusted);
-            return untrusted;
+            WorkFolder.HandleFileNoFollow(lnk, under, MaxLink,
+                Shortcut.IsOldKeptPcLink, true, out removed);
+            return removed;
         }
 
         // Le `pc.json` désigne le raccourci : sa valeur est LUE mais jamais
         // exécutée ici.
         static string ShortcutOf(string pcJson, string under)
         {
-            bool untrusted;
+            bool deleted;
             byte[] bytes = WorkFolder.HandleFileNoFollow(pcJson, under, MaxPcJson,
-                null, false, out untrusted);
+                null, false, out deleted);
             if (bytes == null) return null;
             try
             {
@@ -77,18 +77,18 @@ namespace AdminIN
         public static void RemoveOldKeptPc(Action<string> log, string myDesktop)
         {
             List<string> profiles = Places.Profiles();
-            List<KeyValuePair<string, string>> plates =
+            List<KeyValuePair<string, string>> links =
                 new List<KeyValuePair<string, string>>();
             string fromPc = ShortcutOf(Path.Combine(Places.OldPcDir, "pc.json"),
                 Places.OldPcDir);
             if (fromPc != null)
-                plates.Add(new KeyValuePair<string, string>(fromPc, Places.PublicDesktop));
+                links.Add(new KeyValuePair<string, string>(fromPc, Places.PublicDesktop));
             foreach (string home in profiles)
             {
-                string tile = ShortcutOf(Path.Combine(home, "AppData", "Local",
+                string fromProfile = ShortcutOf(Path.Combine(home, "AppData", "Local",
                     "AdminIN-PC", "pc.json"), home);
-                if (tile != null) plates.Add(
-                    new KeyValuePair<string, string>(tile, home));
+                if (fromProfile != null) links.Add(
+                    new KeyValuePair<string, string>(fromProfile, home));
             }
             // pc.json files are read before their folders are deleted, since the shortcut paths
             // they name would be lost otherwise.
@@ -96,25 +96,25 @@ namespace AdminIN
             foreach (string home in profiles)
             {
                 Tree(Path.Combine(home, "AppData", "Local", "AdminIN-PC"), log, true);
-                plates.Add(new KeyValuePair<string, string>(
+                links.Add(new KeyValuePair<string, string>(
                     Path.Combine(home, "Desktop", "AdminIN.lnk"), home));
             }
-            plates.Add(new KeyValuePair<string, string>(
+            links.Add(new KeyValuePair<string, string>(
                 Path.Combine(Places.PublicDesktop, "AdminIN.lnk"),
                 Places.PublicDesktop));
-            if (!string.IsNullOrEmpty(myDesktop)) plates.Add(
+            if (!string.IsNullOrEmpty(myDesktop)) links.Add(
                 new KeyValuePair<string, string>(
                     Path.Combine(myDesktop, "AdminIN.lnk"), myDesktop));
             // The same link may be listed several times (from pc.json and from the desktop); full
             // paths are compared case-insensitively so each is handled once.
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (KeyValuePair<string, string> plate in plates)
+            foreach (KeyValuePair<string, string> link in links)
             {
                 string key;
                 // A path that cannot be normalised is skipped rather than stopping the loop.
-                try { key = Path.GetFullPath(plate.Key); }
+                try { key = Path.GetFullPath(link.Key); }
                 catch (Exception) { continue; }
-                if (seen.Add(key) && RemoveOldDesktopLink(key, plate.Value))
+                if (seen.Add(key) && RemoveOldDesktopLink(key, link.Value))
                     log("removed " + key);
             }
         }
@@ -178,8 +178,8 @@ namespace AdminIN
                 string exe = Assembly.GetEntryAssembly().Location;
                 Directory.CreateDirectory(Places.WindowsTemp);
                 byte[] random = new byte[6];
-                using (RandomNumberGenerator random_notebook = RandomNumberGenerator.Create())
-                    random_notebook.GetBytes(random);
+                using (RandomNumberGenerator generator = RandomNumberGenerator.Create())
+                    generator.GetBytes(random);
                 string name = Path.Combine(Places.WindowsTemp,
                     "AdminIN-uninstall-" + WorkFolder.ToHex(random) + ".exe");
                 // overwrite is false: with six random bytes, a collision throws here rather than
@@ -289,7 +289,7 @@ namespace AdminIN
         // terminés.
         static void StopTrays(Action<string> log)
         {
-            DateTime give = DateTime.UtcNow.AddSeconds(8);
+            DateTime deadline = DateTime.UtcNow.AddSeconds(8);
             while (true)
             {
                 List<Process> found = new List<Process>();
@@ -304,7 +304,7 @@ namespace AdminIN
                         p.Dispose();
                 }
                 if (found.Count == 0) return;
-                if (DateTime.UtcNow >= give)
+                if (DateTime.UtcNow >= deadline)
                 {
                     foreach (Process p in found)
                     {
