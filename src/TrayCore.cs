@@ -239,7 +239,7 @@ sealed class TrayCore
         }
         WorkFolder w = Places.Test ? new WorkFolder(Places.TrayWorkDir, false, true, null, false)
                                    : new WorkFolder(Places.TrayWorkDir, false, false, null, false);
-        bool n;
+        bool notifyNow;
         bool pending;
         LaneEngine lane;
         try
@@ -270,7 +270,7 @@ sealed class TrayCore
             _engineSince = Json.Str(ev, "since") ?? "";
             // The notice is shown once per help session: a second announcement of the same sid
             // does not notify again, and consent sessions never notify.
-            n = purpose == "help" && _notify && _notifiedSid != sid;
+            notifyNow = purpose == "help" && _notify && _notifiedSid != sid;
             if (purpose == "help") _notifiedSid = sid;
             // The busy value is read under the same lock as the engine is published, so a BusyTick
             // that ran before the engine was visible is made up for by sending "@@busy 1" just
@@ -282,7 +282,7 @@ sealed class TrayCore
         // Only "busy" is pushed here; the engine is taken to start as not busy, and later changes
         // come from BusyTick.
         if (pending) lane.Send("@@busy 1");
-        if (n) _view.Notify("Quadeno est connecté à ce PC. L'icône près de l'horloge (sous la flèche ^ si elle est cachée) le montre ; cliquez-la pour arrêter. / Quadeno is connected to this PC. The icon near the clock (under the ^ arrow if it is hidden) shows it; click it to stop.");
+        if (notifyNow) _view.Notify("Quadeno est connecté à ce PC. L'icône près de l'horloge (sous la flèche ^ si elle est cachée) le montre ; cliquez-la pour arrêter. / Quadeno is connected to this PC. The icon near the clock (under the ^ arrow if it is hidden) shows it; click it to stop.");
         Render();
     }
 
@@ -335,9 +335,9 @@ sealed class TrayCore
     /// </summary>
     void OnOffer(LaneEngine e, string arg)
     {
-        string sid; string why;
-        ConsentOffer o = ConsentOffer.Parse(arg, out sid, out why);
-        if (o == null) { if (why != null) e.Send("@@consent " + ConsentAnswers.Failed(why, sid)); return; }
+        string error; string pc;
+        ConsentOffer o = ConsentOffer.Parse(arg, out error, out pc);
+        if (o == null) { if (pc != null) e.Send("@@consent " + ConsentAnswers.Failed(pc, error)); return; }
         if (!o.Widen) { e.Send("@@consent " + ConsentAnswers.Failed(o.Pc, "already installed")); return; }
         List<string> add;
         lock (_lock)
@@ -568,13 +568,13 @@ sealed class TrayCore
     void BusyTick()
     {
         bool now = Busy.Now();
-        PipeClient c; LaneEngine e; bool ch, send;
+        PipeClient c; LaneEngine e; bool changed, send;
         lock (_lock)
         {
             // On the first tick "changed" is always true, so both the service and the engine get
             // an initial value.
-            ch = !_busyKnown || now != _busy;
-            send = ch || !_pipeBusySent;
+            changed = !_busyKnown || now != _busy;
+            send = changed || !_pipeBusySent;
             _busy = now; _busyKnown = true;
             c = _pipe; e = _engine;
             // Marked as sent under the lock so only one tick claims the send; the send itself
@@ -582,7 +582,7 @@ sealed class TrayCore
             if (c != null && send) _pipeBusySent = true;
         }
         if (send && c != null) c.Send(Op("busy", "busy", now));
-        if (ch && e != null && !e.HasEnded) e.Send("@@busy " + (now ? "1" : "0"));
+        if (changed && e != null && !e.HasEnded) e.Send("@@busy " + (now ? "1" : "0"));
     }
 
     static string HhMm(string iso, bool day)
@@ -604,14 +604,14 @@ sealed class TrayCore
             DateTime now = DateTime.UtcNow;
             // "connected" in the sense of the tray: the service says so,
             // or this tray holds a running lane that is not for consent.
-            bool ch = _connected || (_engine != null && !_engine.HasEnded && _engine.Purpose != "consent");
-            state = !ch ? "grey" : (now - _lastLook).TotalSeconds < 10 ? "eye" : "green";
+            bool connected = _connected || (_engine != null && !_engine.HasEnded && _engine.Purpose != "consent");
+            state = !connected ? "grey" : (now - _lastLook).TotalSeconds < 10 ? "eye" : "green";
             // When the service gives no start time, the tip falls back to the current local time.
             string t = HhMm(_connected ? _since : _engineSince, false);
-            tip = ch ? Texts.TrayConnected(t.Length > 0 ? t : DateTime.Now.ToString("HH:mm", CultureInfo.InvariantCulture)) : "AdminIN - aide de Quadeno";
+            tip = connected ? Texts.TrayConnected(t.Length > 0 ? t : DateTime.Now.ToString("HH:mm", CultureInfo.InvariantCulture)) : "AdminIN - aide de Quadeno";
             bar = _handsOn.Count > 0 || now < _barUntil;
             m.Service = _pipe != null;
-            m.Connected = ch;
+            m.Connected = connected;
             m.Ask = _connect == "ask";
             m.Checks = _checks;
             m.Notify = _notify;

@@ -367,32 +367,32 @@ namespace AdminIN
 
                 IDictionary<string, object> m = receive(60000);
                 string why;
-                ConsentOffer o2 = ConsentOffer.From(Json.Obj(m, "offer"), out why);
+                ConsentOffer offer = ConsentOffer.From(Json.Obj(m, "offer"), out why);
                 // Returns null for a base not allowed, which ends the run with 2.
-                string baseUrl = Program.AllowedBase((Json.Str(m, "base") ?? ""));
-                string cn = Json.Str(m, "connect");
-                bool? ck = Json.Bool(m, "checks");
+                string baseUrl = Program.AllowedBase(Json.Str(m, "base") ?? "");
+                string connect = Json.Str(m, "connect");
+                bool? checks = Json.Bool(m, "checks");
                 // Every field is checked again here, since the offer came over the pipe, not from
                 // the server.
-                if (o2 == null || o2.Widen || baseUrl == null
-                    || (cn != "background" && cn != "ask") || ck == null)
+                if (offer == null || offer.Widen || baseUrl == null
+                    || (connect != "background" && connect != "ask") || checks == null)
                     return 2;
-                var c2 = new ConsentChoice { Accept = true, Connect = cn, Checks = ck.Value };
+                var choice = new ConsentChoice { Accept = true, Connect = connect, Checks = checks.Value };
 
                 string key = PcKey.New();
                 ch.Write(new Dictionary<string, object>()
-                    { { "answer", ConsentAnswers.Accepted(o2, c2, key, OldPc.Read()) } });
+                    { { "answer", ConsentAnswers.Accepted(offer, choice, key, OldPc.Read()) } });
                 // 1200000 ms, 20 minutes, outlasts the visit's own 15-minute wait for the server.
                 IDictionary<string, object> result = Json.Obj(receive(1200000), "result");
                 bool accepted = result != null && Json.Bool(result, "ok") == true;
                 // Returns 0 because the visit has already told the server this failed.
                 if (!accepted) return 0;   // nothing installed; the link already said so
 
-                string didBy = Visit.Clean(Json.Str(m, "accepted_by") ?? "");
+                string acceptedBy = Visit.Clean(Json.Str(m, "accepted_by") ?? "");
                 string failed = Installer.Install(new InstallRequest
                 {
-                    Pc = o2.Pc, Key = key, Base = baseUrl, Caps = o2.Caps,
-                    Connect = c2.Connect, Checks = c2.Checks, AcceptedBy = didBy
+                    Pc = offer.Pc, Key = key, Base = baseUrl, Caps = offer.Caps,
+                    Connect = choice.Connect, Checks = choice.Checks, AcceptedBy = acceptedBy
                 }, null, false);
                 ch.Write(new Dictionary<string, object>()
                     { { "installed", failed == null }, { "error", failed ?? "" } });
