@@ -325,17 +325,17 @@ namespace AdminIN
 
             Color ink = c.Enabled ? Glyph : Fog;
             // The outline is accent when on, Snow when off but focused, otherwise Fog.
-            Color on_ = on ? ink : (c.Enabled && c.Focused ? Snow : Fog);
+            Color edge = on ? ink : (c.Enabled && c.Focused ? Snow : Fog);
 
             g.Clear(c.BackColor);
             g.SmoothingMode = SmoothingMode.AntiAlias;
 
             // The half-pixel offset puts the 1px pen on pixel centres. The size of box - 1 makes
             // the outline cover exactly box pixels, e.g. 13 pixels at 96 DPI.
-            RectangleF r = new RectangleF(0.5f + 0f, begin + 0.5f, box - 1, box - 1);
+            RectangleF r = new RectangleF(0.5f, begin + 0.5f, box - 1, box - 1);
 
             using (SolidBrush fill = new SolidBrush(on && c.Enabled ? Wash : Panel))
-            using (Pen line = new Pen(on_, 1f))
+            using (Pen line = new Pen(edge, 1f))
             using (SolidBrush point = new SolidBrush(ink))
             {
                 if (radio != null)

@@ -51,17 +51,17 @@ namespace AdminIN
             }
 
             Options o = new Options { ExePath = Assembly.GetEntryAssembly().Location };
-            string parse = Parse(args, o);
+            string error = Parse(args, o);
 
             o.Elevated = IsElevated();
             // A --back start without --base reuses the base saved in the work folder before
             // CheckBase checks it.
-            if (parse == null && o.Back > 0 && string.IsNullOrEmpty(o.Base))
+            if (error == null && o.Back > 0 && string.IsNullOrEmpty(o.Base))
                 o.Base = WorkFolder.SavedBase(
                     o.WorkPath ?? WorkFolder.DefaultPath(o.Elevated));
             // Parse errors take precedence; CheckBase only runs when the arguments parsed cleanly.
-            if (parse == null) parse = CheckBase(o);
-            if (parse != null) return FatalBeforeStart(o, parse, 2);
+            if (error == null) error = CheckBase(o);
+            if (error != null) return FatalBeforeStart(o, error, 2);
 
             // One window per Windows session: names carry the session's instance.
             bool inKnockParent = o.KnockGiven && ParentIsThisExe(o.ExePath);
