@@ -27,10 +27,12 @@ namespace AdminIN.Tests
         {
             string exe = program ?? Exe;
             // runuser gives the user its own HOME, which nobody cannot write; the registry of the
-            // test layout lives under HOME.
+            // test layout lives under HOME, so the user gets one inside the root.
+            string home = user == null ? null : Path.Combine(root, "home-" + user);
+            if (home != null) { Directory.CreateDirectory(home); Roots.Sh("chmod", "777 " + home); }
             ProcessStartInfo i = user == null
                 ? new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
-                : new ProcessStartInfo("runuser", "-u " + user + " -- env HOME=" + Path.Combine(root, "home-" + user) + " mono \"" + exe + "\" " + args);
+                : new ProcessStartInfo("runuser", "-u " + user + " -- env HOME=" + home + " mono \"" + exe + "\" " + args);
             i.UseShellExecute = false;
             i.RedirectStandardInput = i.RedirectStandardOutput = true;
             i.StandardOutputEncoding = new UTF8Encoding(false);

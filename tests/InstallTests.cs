@@ -16,12 +16,7 @@ namespace AdminIN.Tests
         {
             // An ordinary user runs a copy inside the root, since the build folder may be closed to it.
             string program = null;
-            if (user != null)
-            {
-                Directory.CreateDirectory(Path.Combine(root, "home-" + user));
-                Roots.Sh("chmod", "777 " + Path.Combine(root, "home-" + user));
-                File.Copy(Run.Exe, program = Path.Combine(root, "AdminIN.exe"));
-            }
+            if (user != null) File.Copy(Run.Exe, program = Path.Combine(root, "AdminIN.exe"));
             Run v = new Run(root, "--headless", user, program);
             string sid = Json.Str(Op.Post("accept", new { pin = v.Line("pin ").Substring(4) }), "sid");
             // Once the visit runs, its program file is only needed to start the elevated copy.

@@ -209,9 +209,6 @@ namespace AdminIN.Tests
         public void An_ordinary_user_asking_for_help_tells_the_server_through_the_service()
         {
             // The service runs as root; the person who asks is an ordinary user.
-            string home = Path.Combine(_pc.Root, "home-nobody");
-            Directory.CreateDirectory(home);
-            Roots.Sh("chmod", "777 " + home);
             int asked = _pc.Heard("asked");
             using (Run a = new Run(_pc.Root, "--ask", "nobody"))
             {
